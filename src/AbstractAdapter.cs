@@ -3,6 +3,7 @@ using System.Linq;
 
 using System.Collections.Generic;
 using System;
+using Microsoft.EntityFrameworkCore;
 namespace EntityFramework.Extensions
 {
     /// <summary>
@@ -162,6 +163,146 @@ namespace EntityFramework.Extensions
 
                 return m.Groups[2].Value + ".";
             }).FirstOrDefault(p => p != null);
+        }
+
+        /// <summary>
+        /// The dialect's keyword that opens a recursive common table expression.
+        /// </summary>
+        protected abstract string WITH_RECURSIVE { get; }
+
+        /// <summary>
+        /// The dialect's regex over the select list of a query, the field name in group 2.
+        /// </summary>
+        protected abstract Regex rxPARSE_FIELDS { get; }
+
+        /// <summary>
+        /// The dialect's UPDATE of the rows a query selects: alias is its main table alias with the
+        /// trailing dot, fromAndWhere its lines from FROM on.
+        /// </summary>
+        protected abstract string formatUpdate(CachedTableInfo cti, string alias, string setValues, string fromAndWhere);
+
+        public string FormatFieldName(string fieldName)
+        {
+            return formatFields(null, fieldName);
+        }
+
+        /// <summary>
+        /// Schema-qualified when [Table] names a schema.
+        /// </summary>
+        public string FormatTable(CachedTableInfo cti)
+        {
+            return (string.IsNullOrEmpty(cti.SchemaName) ? "" : FormatFieldName(cti.SchemaName) + ".") + FormatFieldName(cti.TableName);
+        }
+
+        public string GetDeleteQuery<T, KEY>(KEY[] keyValues) where T : class where KEY : struct
+        {
+            var cti = CachedTableInfo.Get(typeof(T));
+            return "DELETE FROM " + FormatTable(cti) + " WHERE " + FormatFieldName(cti.FieldNameKey) + " IN (" + WrapValues(keyValues) + ")";
+        }
+
+        public string GetUpdateQuery<T>(IQueryable<T> query, Dictionary<string, string> values) where T : class
+        {
+            var lines = splitLines(query.GetSQL());
+            return formatUpdate(CachedTableInfo.Get(typeof(T)), getPrimaryAlias(lines), formatFields(values), string.Join(Environment.NewLine, lines.Skip(1)));
+        }
+
+        /// <summary>
+        /// With onlyKeys the columns are those of combineWithFilter, the key first; else all the
+        /// entity's columns. The Query ends after its FROM, with no WHERE.
+        /// </summary>
+        public GetHierarchyQueryResult GetHierarchyQuery<T, KEY>(DbSet<T> query, ParsedFilter parsedFilter, KEY[] keyValues, bool onlyKeys) where T : class where KEY : struct
+        {
+            var cti = CachedTableInfo.Get(typeof(T));
+            var fields = combineWithFilter(cti, parsedFilter, onlyKeys, parseSet(query, out var alias, out var from));
+            var sql = getChildrenCte(cti, alias, from, fields, parsedFilter, keyValues, "", "")
+                + "SELECT " + formatFields(null, fields) + " FROM " + CTE_NAME + Environment.NewLine;
+            return new GetHierarchyQueryResult(sql, false, FormatFieldName(cti.FieldNameKey));
+        }
+
+        /// <summary>
+        /// Columns key, parent key and start key (FAKE_GROUP_FIELD).
+        /// </summary>
+        public GetHierarchyQueryResult GetHierarchyKeysQuery<T, KEY>(DbSet<T> query, ParsedFilter parsedFilter, KEY[] keyValues) where T : class where KEY : struct
+        {
+            var cti = CachedTableInfo.Get(typeof(T));
+            var sql = getKeysCte(query, cti, parsedFilter, keyValues)
+                + "SELECT " + formatFields(null, cti.FieldNameKey, cti.FieldNameToParent, FAKE_GROUP_FIELD) + " FROM " + CTE_NAME + Environment.NewLine;
+            return new GetHierarchyQueryResult(sql, false, FormatFieldName(cti.FieldNameKey));
+        }
+
+        /// <summary>
+        /// Columns start key and FAKE_VALUE_FIELD, the rows below the start row.
+        /// </summary>
+        public string GetHierarchyCountQuery<T, KEY>(DbSet<T> query, ParsedFilter parsedFilter, KEY[] keyValues) where T : class where KEY : struct
+        {
+            var cti = CachedTableInfo.Get(typeof(T));
+            var group = FormatFieldName(FAKE_GROUP_FIELD);
+            return getKeysCte(query, cti, parsedFilter, keyValues)
+                + "SELECT " + group + ", COUNT(*) - 1 AS " + FormatFieldName(FAKE_VALUE_FIELD) + " FROM " + CTE_NAME + " GROUP BY " + group;
+        }
+
+        /// <summary>
+        /// The row and its ancestors, from the row up to the root.
+        /// </summary>
+        public string GetPathQuery<T, KEY>(DbSet<T> query, KEY keyValue) where T : class where KEY : struct
+        {
+            var cti = CachedTableInfo.Get(typeof(T));
+            cti.throwIfNotHierarchy();
+            var fields = parseSet(query, out var alias, out var from);
+            var level = FormatFieldName(FAKE_VALUE_FIELD);
+            return getRecursiveCte(alias, from, fields, null,
+                    formatFields(alias, cti.FieldNameKey) + " = " + WrapValue(keyValue), ", 0 AS " + level,
+                    formatFields(alias, cti.FieldNameKey) + " = " + formatFields(CTE_NAME + ".", cti.FieldNameToParent), ", " + CTE_NAME + "." + level + " + 1")
+                + "SELECT " + formatFields(null, fields) + " FROM " + CTE_NAME + " ORDER BY " + level;
+        }
+
+        static string[] splitLines(string sql)
+        {
+            return sql.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        /// <summary>
+        /// Reads the select list, the main table alias and the FROM line of the DbSet's SQL.
+        /// </summary>
+        string[] parseSet<T>(DbSet<T> query, out string alias, out string from) where T : class
+        {
+            var lines = splitLines(query.GetSQL());
+            alias = getPrimaryAlias(lines);
+            from = lines[1];
+            return getSelectFields(lines[0], rxPARSE_FIELDS);
+        }
+
+        /// <summary>
+        /// Each row of the trees below the start keys, with its start key in FAKE_GROUP_FIELD.
+        /// </summary>
+        string getKeysCte<T, KEY>(DbSet<T> query, CachedTableInfo cti, ParsedFilter parsedFilter, KEY[] keyValues) where T : class where KEY : struct
+        {
+            parseSet(query, out var alias, out var from);
+            return getChildrenCte(cti, alias, from, new[] { cti.FieldNameKey, cti.FieldNameToParent }, parsedFilter, keyValues,
+                ", " + formatFields(alias, cti.FieldNameKey) + " AS " + FormatFieldName(FAKE_GROUP_FIELD), ", " + formatFields(CTE_NAME + ".", FAKE_GROUP_FIELD));
+        }
+
+        string getChildrenCte<KEY>(CachedTableInfo cti, string alias, string from, string[] fields, ParsedFilter parsedFilter, KEY[] keyValues, string startExtra, string nextExtra) where KEY : struct
+        {
+            cti.throwIfNotHierarchy();
+            return getRecursiveCte(alias, from, fields, parsedFilter,
+                formatFields(alias, cti.FieldNameKey) + " IN (" + WrapValues(keyValues) + ")", startExtra,
+                formatFields(alias, cti.FieldNameToParent) + " = " + formatFields(CTE_NAME + ".", cti.FieldNameKey), nextExtra);
+        }
+
+        /// <summary>
+        /// CTE_NAME from the rows of startCondition on through join; a row that fails the filter is
+        /// left out together with the rows reached through it.
+        /// </summary>
+        string getRecursiveCte(string alias, string from, string[] fields, ParsedFilter parsedFilter, string startCondition, string startExtra, string join, string nextExtra)
+        {
+            var filter = parsedFilter == null ? "" : " AND " + formatFields(alias, parsedFilter.FieldName) + " " + parsedFilter.Operand + " " + WrapValue(parsedFilter.Value);
+            var select = "SELECT " + formatFields(alias, fields);
+            return WITH_RECURSIVE + " " + CTE_NAME + " AS (" + Environment.NewLine
+                + select + startExtra + " " + from + " WHERE " + startCondition + filter + Environment.NewLine
+                + "UNION ALL" + Environment.NewLine
+                + select + nextExtra + " " + from + " INNER JOIN " + CTE_NAME + " ON " + join + filter + Environment.NewLine
+                + ")" + Environment.NewLine;
         }
     }
 }

@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# Installs PostgreSQL when it is missing, starts the local server, sets the password and creates
+# the database that EFEXT_CONNECTION's default names, then runs the command given ("$@").
+set -euo pipefail
+command -v pg_ctlcluster >/dev/null || { apt-get update && apt-get install -y postgresql; }
+cluster=$(pg_lsclusters -h | head -n 1)
+pg_ctlcluster $(echo "$cluster" | cut -d' ' -f1,2) start 2>/dev/null || true
+su postgres -c "psql -qc \"alter user postgres password 'postgres'\""
+su postgres -c "psql -tAc \"select 1 from pg_database where datname='efext'\"" | grep -q 1 || su postgres -c "createdb efext"
+exec "$@"
