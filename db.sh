@@ -4,7 +4,7 @@
 set -euo pipefail
 command -v pg_ctlcluster >/dev/null || { apt-get update && apt-get install -y postgresql; }
 cluster=$(pg_lsclusters -h | head -n 1)
-pg_ctlcluster $(echo "$cluster" | cut -d' ' -f1,2) start 2>/dev/null || true
+pg_ctlcluster $(echo "$cluster" | cut -d' ' -f1,2) start >/dev/null 2>&1 || true # already running
 su postgres -c "psql -qc \"alter user postgres password 'postgres'\""
 su postgres -c "psql -tAc \"select 1 from pg_database where datname='efext'\"" | grep -q 1 || su postgres -c "createdb efext"
 exec "$@"
