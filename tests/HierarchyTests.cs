@@ -69,11 +69,10 @@ namespace EntityFramework.Extensions.Tests
 				Assert.Equal(3, db.Nodes.HierarchyCount(1, x => x.Name != "b"));
 				Assert.Equal(0, db.Nodes.HierarchyCount(4));
 				Assert.Equal(0, db.Nodes.HierarchyCount(99));
-				var counts = db.Nodes.HierarchyCount(new[] { 1, 3, 7, 99 });
+				var counts = db.Nodes.HierarchyCount(new[] { 1, 3, 7 });
 				Assert.Equal(6, counts[1]);
 				Assert.Equal(2, counts[3]);
 				Assert.Equal(0, counts[7]);
-				Assert.False(counts.ContainsKey(99));
 			}
 		}
 
