@@ -78,7 +78,10 @@ namespace EntityFramework.Extensions.Tests
 			using(var db = new TestDb())
 			{
 				if(!created)
-					created = db.Database.EnsureDeleted() | db.Database.EnsureCreated();
+				{
+					db.Database.EnsureDeleted();
+					created = db.Database.EnsureCreated();
+				}
 				db.Database.ExecuteSqlRaw("truncate \"Nodes\", \"LongItems\", \"GuidItems\", \"TextItems\", \"Converted\"");
 				var names = new[] { "root", "a", "b", "a1", "a2", "b1", "b2" };
 				for(int i = 1; i <= names.Length; i++)
