@@ -22,13 +22,10 @@ namespace EntityFramework.Extensions
 	{
 		internal static string Quote(this string s, char q = '\'')
 		{ //quote string
-			if(string.IsNullOrEmpty(s))
+			if(s == null)
 				return null;
 			var qs = q.ToString();
-			if(!s.StartsWith(qs))
-				s = qs + s;
-			if(!s.EndsWith(qs))
-				s += qs;
+			s = qs + s + qs;
 			return s;
 		}
 

@@ -104,12 +104,19 @@ namespace EntityFramework.Extensions
                     b.AppendFormat(".AsCustom(\"numeric({0},{1})\")", isc.Numeric_Precision, isc.Numeric_Precision_Scale);
                     break;
                 case "varbinary":
-                    b.AppendFormat(".AsBinary({0})", isc.Character_Maximum_Length < 0 ? "max" : $"{isc.Character_Maximum_Length}");
+                    b.AppendFormat(".AsBinary({0})", isc.Character_Maximum_Length < 0 ? "int.MaxValue" : $"{isc.Character_Maximum_Length}");
                     break;
                 case "nvarchar":
-                    b.AppendFormat(".AsString({0})", isc.Character_Maximum_Length < 0 ? "max" : $"{isc.Character_Maximum_Length}");
+                    b.AppendFormat(".AsString({0})", isc.Character_Maximum_Length < 0 ? "int.MaxValue" : $"{isc.Character_Maximum_Length}");
+                    break;
+                case "varchar":
+                case "char":
+                case "nchar":
+                case "binary":
+                    b.AppendFormat(".AsCustom(\"{0}({1})\")", isc.Data_Type, isc.Character_Maximum_Length < 0 ? "max" : $"{isc.Character_Maximum_Length}");
                     break;
                 default:
+                    b.AppendFormat(".AsCustom(\"{0}\")", isc.Data_Type);
                     break;
 
             }
@@ -127,9 +134,9 @@ namespace EntityFramework.Extensions
             var indexes = await adapter.GetIndexes(ist.Table_Schema, ist.Table_Name);
             var lines = new List<string>();
 
-            foreach (var index in indexes.GroupBy(p => p.Index_Name)) {
+            foreach (var index in indexes.OrderBy(p => p.Ordinal_Position).GroupBy(p => p.Index_Name)) {
                 switch (index.First().Index_Type) {
-                    case InformationSchemaIndexType.PK: //clusted primary key
+                    case InformationSchemaIndexType.PK: //primary key
                         lines.Add(string.Format("Create.PrimaryKey(\"{0}\").OnTable(\"{1}\").InSchema(\"{2}\").Columns({3});",
                             index.Key,
                             ist.Table_Name,
@@ -137,7 +144,7 @@ namespace EntityFramework.Extensions
                             string.Join(", ", index.Select(p => "\"" + p.Column_Name + "\"")))
                         );
                         break;
-                    case InformationSchemaIndexType.NonPK: //unclustered index
+                    case InformationSchemaIndexType.NonPK: //other index
                         lines.Add(string.Format("Create.Index(\"{0}\").OnTable(\"{1}\").InSchema(\"{2}\")",
                             index.Key,
                             ist.Table_Name,
@@ -160,20 +167,25 @@ namespace EntityFramework.Extensions
             var lines = new List<string>();
 
             lines.Add("#region Foreign keys");
-            foreach (var fk in fks) {
-                lines.AddRange(generateForeignKey(fk));
+            foreach (var fk in fks.GroupBy(p => p.Constraint_Name)) {
+                lines.AddRange(generateForeignKey(fk.ToArray()));
             }
             lines.Add("#endregion");
 
             return lines.ToArray();
         }
 
-        private string[] generateForeignKey(InformationSchemaReferentialConstraint isrc)
+        /// <summary>
+        /// One foreign key from the rows of its column pairs
+        /// </summary>
+        private string[] generateForeignKey(InformationSchemaReferentialConstraint[] columns)
         {
+            var isrc = columns[0];
+            var s = columns.Length > 1 ? "s" : "";
             return new List<string> {
                 $"Create.ForeignKey(\"{isrc.Constraint_Name}\")",
-                $"\t.FromTable(\"{isrc.From_Table}\").InSchema(\"{isrc.From_Schema}\").ForeignColumn(\"{isrc.From_Column}\")",
-                $"\t.ToTable(\"{isrc.To_Table}\").InSchema(\"{isrc.To_Schema}\").PrimaryColumn(\"{isrc.To_Column}\")",
+                $"\t.FromTable(\"{isrc.From_Table}\").InSchema(\"{isrc.From_Schema}\").ForeignColumn{s}({string.Join(", ", columns.Select(p => $"\"{p.From_Column}\""))})",
+                $"\t.ToTable(\"{isrc.To_Table}\").InSchema(\"{isrc.To_Schema}\").PrimaryColumn{s}({string.Join(", ", columns.Select(p => $"\"{p.To_Column}\""))})",
                 $"\t.OnDelete(Rule.{mapFKRule(isrc.Delete_Rule)}).OnUpdate(Rule.{mapFKRule(isrc.Update_Rule)});"
             }.ToArray();
         }

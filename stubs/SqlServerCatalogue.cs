@@ -33,7 +33,7 @@ namespace EntityFramework.Extensions.Stubs
 			=> columns.Rows.Add(schema, table, name, ordinal, nullable ? "YES" : "NO", dataType, maxLength, precision, scale);
 
 		/// <summary>
-		/// indexType 1 clustered, 2 nonclustered
+		/// indexType 1 primary key, 2 other index
 		/// </summary>
 		public void AddIndexColumn(string schema, string table, string index, byte indexType, int ordinal, string column, bool descending)
 			=> indexColumns.Rows.Add(schema, table, index, indexType, ordinal, column, descending);

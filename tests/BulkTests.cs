@@ -66,7 +66,10 @@ namespace EntityFramework.Extensions.Tests
 		{
 			var when = new DateTime(2024, 1, 31, 10, 20, 30);
 			using(var db = TestDb.Seeded())
+			{
 				Assert.Equal(2, db.Nodes.Where(n => n.ParentId == 2).UpdateWithValues(() => new Node { Name = "O'Neil'", Flag = true, Amount = 1.5m, Changed = when }));
+				Assert.Equal(1, db.Nodes.Where(n => n.Id == 1).UpdateWithValues(() => new Node { Name = "" }));
+			}
 			using(var db = new TestDb())
 			{
 				var nodes = db.Nodes.OrderBy(n => n.Id).ToArray();
@@ -77,7 +80,7 @@ namespace EntityFramework.Extensions.Tests
 					Assert.Equal(1.5m, n.Amount);
 					Assert.Equal(when, n.Changed);
 				});
-				Assert.Equal(new[] { "root", "a", "b", "b1", "b2" }, nodes.Where(n => n.ParentId != 2).Select(n => n.Name));
+				Assert.Equal(new[] { "", "a", "b", "b1", "b2" }, nodes.Where(n => n.ParentId != 2).Select(n => n.Name));
 				Assert.DoesNotContain(nodes, n => n.ParentId != 2 && (n.Flag || n.Amount != 0));
 			}
 		}
