@@ -92,10 +92,10 @@ namespace EntityFramework.Extensions
 
                 while (reader.Read())
                 {
-                    var value = (KEY?)(reader.GetValue(1) is DBNull ? (KEY?)null : (KEY)reader.GetValue(1));
-                    var key = (KEY)reader.GetValue(0);
+                    var value = reader.GetValue(VALUE_FIELD_INDEX) is DBNull ? (KEY?)null : (KEY)reader.GetValue(VALUE_FIELD_INDEX);
+                    var key = (KEY)reader.GetValue(KEY_FIELD_INDEX);
 
-                    var groupID = (KEY)reader.GetValue(2);
+                    var groupID = (KEY)reader.GetValue(GROUP_FIELD_INDEX);
                     List<HierarchyItem<KEY>> subResult;
                     if (!result.TryGetValue(groupID, out subResult))
                         result.Add(groupID, subResult = new List<HierarchyItem<KEY>>());
