@@ -74,8 +74,8 @@ namespace EntityFramework.Extensions
                 // property.
                 PropertyChilds = properties.Select(p =>
                 {
-                    var y = p.GetCustomAttribute<InversePropertyAttribute>();
-                    if (y == null || y.Property != parent.prop.Name)
+                    var inverseProperty = p.GetCustomAttribute<InversePropertyAttribute>();
+                    if (inverseProperty == null || inverseProperty.Property != parent.prop.Name)
                         return null;
                     return p;
 
@@ -125,8 +125,8 @@ namespace EntityFramework.Extensions
         {
             ParameterExpression pe = Expression.Parameter(tableType, "x");
             MemberExpression me = Expression.Property(pe, PropertyKey);
-            var ggg = typeof(Func<,>).MakeGenericType(tableType, PropertyKey.PropertyType);
-            return (Expression<Func<T, R>>)getExpressionLambdaMethod.MakeGenericMethod(ggg).Invoke(null, new object[] { me, new ParameterExpression[] { pe } });
+            var funcType = typeof(Func<,>).MakeGenericType(tableType, PropertyKey.PropertyType);
+            return (Expression<Func<T, R>>)getExpressionLambdaMethod.MakeGenericMethod(funcType).Invoke(null, new object[] { me, new ParameterExpression[] { pe } });
         }
 
     }

@@ -31,7 +31,7 @@ namespace EntityFramework.Extensions
 		public static T GetDBContext<T>(this IQueryable query)
 			where T: DbContext
 		{
-			var c
+			var context
 				= query.Provider
 				.getPrivateField<QueryCompiler>("_queryCompiler")
 				.throwIfNull("GetDBContext<T>: Can't found field: _queryCompiler")
@@ -41,7 +41,7 @@ namespace EntityFramework.Extensions
 				.throwIfNull("GetDBContext<T>: Can't found field: _dependencies")
 				.CurrentContext
                 .Context;
-			return (T) c;
+			return (T) context;
 		}
 	}
 }

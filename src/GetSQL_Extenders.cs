@@ -24,8 +24,8 @@ namespace EntityFramework.Extensions
 			{
 				var commandCache = en.getPrivateField<object>("_relationalCommandCache").throwIfNull("GetSQL: Can't found field: _relationalCommandCache");
 				var selectExpression = commandCache.getPrivateField<SelectExpression>("_selectExpression").throwIfNull("GetSQL: Can't found field: _selectExpression");
-				var _querySqlGeneratorFactory = commandCache.getPrivateField<IQuerySqlGeneratorFactory>("_querySqlGeneratorFactory").throwIfNull("GetSQL: Can't found field: _querySqlGeneratorFactory");
-				return _querySqlGeneratorFactory.Create().GetCommand(selectExpression).CommandText;
+				var querySqlGeneratorFactory = commandCache.getPrivateField<IQuerySqlGeneratorFactory>("_querySqlGeneratorFactory").throwIfNull("GetSQL: Can't found field: _querySqlGeneratorFactory");
+				return querySqlGeneratorFactory.Create().GetCommand(selectExpression).CommandText;
 			}
 		}
 	}

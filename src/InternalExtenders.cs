@@ -14,23 +14,23 @@ namespace EntityFramework.Extensions
                 .GroupBy(p => propToParent.GetValue(p))
                 .ToLookup(p => p.Key, p => p.ToArray());
 
-            var parentConstructor = propInfo.PropertyChilds.PropertyType.GetConstructors().FirstOrDefault(p => {
+            var childsConstructor = propInfo.PropertyChilds.PropertyType.GetConstructors().FirstOrDefault(p => {
                 var par = p.GetParameters().FirstOrDefault();
                 return par != null && par.ParameterType.IsGenericType;
             });
 
-            if (parentConstructor == null) {
+            if (childsConstructor == null) {
                 throw new NullReferenceException("No constructor found at: " + propInfo.PropertyChilds.Name);
             }
 
 
             foreach (var item in items) {
                 var pkValue = propInfo.PropertyKey.GetValue(item);
-                var byItem = map[pkValue]?.FirstOrDefault();
+                var childItems = map[pkValue]?.FirstOrDefault();
 
-                if (byItem != null) {
-                    propInfo.PropertyChilds.SetValue(item, parentConstructor.Invoke(new[] { byItem }));
-                    foreach (var childItem in byItem) {
+                if (childItems != null) {
+                    propInfo.PropertyChilds.SetValue(item, childsConstructor.Invoke(new[] { childItems }));
+                    foreach (var childItem in childItems) {
                         propInfo.PropertyToParent.SetValue(childItem, item);
                     }
                 }
