@@ -25,7 +25,7 @@ namespace EntityFramework.Extensions
             this.flags = flags;
 
             var a = new T();
-            a.c = c;
+            a.connection = c;
 
             adapter = a;
         }
@@ -54,9 +54,9 @@ namespace EntityFramework.Extensions
 
             var columns = await adapter.GetColumnsAsync(ist.Table_Schema, ist.Table_Name);
             foreach (var column in columns.OrderBy(p => p.Ordinal_Position)) {
-                var collumnLine = generateTableColumn(column);
-                if (!string.IsNullOrEmpty(collumnLine)) {
-                    lines.Add("\t" + collumnLine);
+                var columnLine = generateTableColumn(column);
+                if (!string.IsNullOrEmpty(columnLine)) {
+                    lines.Add("\t" + columnLine);
                 }
             }
 

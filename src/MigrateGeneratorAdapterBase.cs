@@ -11,7 +11,7 @@ namespace EntityFramework.Extensions
 
     public abstract class MigrateGeneratorAdapterBase
     {
-        internal IDbConnection c;
+        internal IDbConnection connection;
 
         internal abstract Task<InformationSchemaTable[]> GetTablesAsync(string schemaID);
         internal abstract Task<InformationSchemaColumn[]> GetColumnsAsync(string tableSchema, string tableName);

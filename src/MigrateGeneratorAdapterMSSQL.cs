@@ -10,11 +10,11 @@ namespace EntityFramework.Extensions
     {
         internal async override Task<InformationSchemaTable[]> GetTablesAsync(string schemaID)
         {
-            if (c.State != ConnectionState.Open) {
-                c.Open();
+            if (connection.State != ConnectionState.Open) {
+                connection.Open();
             }
 
-            return await c.QueryAsync<InformationSchemaTable>(
+            return await connection.QueryAsync<InformationSchemaTable>(
                 "select * from INFORMATION_SCHEMA.tables where TABLE_SCHEMA=@schemaID and TABLE_TYPE='BASE TABLE' and TABLE_NAME<>'sysdiagrams'",
                 new { schemaID }
             ).ContinueWith(r => r.Result.ToArray());
@@ -22,7 +22,7 @@ namespace EntityFramework.Extensions
 
         internal override async Task<InformationSchemaColumn[]> GetColumnsAsync(string tableSchema, string tableName)
         {
-            return await c.QueryAsync<InformationSchemaColumn>(
+            return await connection.QueryAsync<InformationSchemaColumn>(
                 "select *, Numeric_Precision_Scale = NUMERIC_SCALE from INFORMATION_SCHEMA.COLUMNS where TABLE_SCHEMA=@schemaID and TABLE_NAME=@tableName",
                 new { schemaID = tableSchema, tableName }
             ).ContinueWith(r => r.Result.ToArray());
@@ -30,7 +30,7 @@ namespace EntityFramework.Extensions
 
         internal override async Task<InformationSchemaIndexColumn[]> GetIndexes(string tableSchema, string tableName)
         {
-            return await c.QueryAsync<InformationSchemaIndexColumn>(
+            return await connection.QueryAsync<InformationSchemaIndexColumn>(
                 @"
 select	Index_Name = si.name, Index_Type = case when si.is_primary_key=1 then 1 when si.type in (1,2) then 2 else si.type end, Ordinal_Position = ic.key_ordinal, Column_Name = sc.name, Descending = ic.is_descending_key
 from	sys.index_columns ic
@@ -42,7 +42,7 @@ where	ic.object_id=object_id(@tableName) and ic.is_included_column=0", new { tab
 
         internal override async Task<InformationSchemaReferentialConstraint[]> GetForeignKeys(string schemaID)
         {
-            return await c.QueryAsync<InformationSchemaReferentialConstraint>(
+            return await connection.QueryAsync<InformationSchemaReferentialConstraint>(
                 @"
 select
 	From_Schema = cc.TABLE_SCHEMA,
