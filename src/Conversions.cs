@@ -13,7 +13,7 @@ namespace EntityFramework.Extensions
 	/// <summary>
 	/// .net DbContext uses some converter for get/set values from database
 	/// to properties in EntityFramework model
-	/// That class create value converters for properties marked by ConvertJsonAttibute
+	/// That class create value converters for properties marked by ConvertJsonAttribute
 	/// the conversion is made using the parameterless constructor, and settings needed to be setted
 	/// internally in the class after instantiated.
 	/// To use these converters pass the db to this delegate in the OnModelCreating(db)
@@ -83,7 +83,6 @@ namespace EntityFramework.Extensions
 
 		static Conversions_Extensions()
 		{ //build custom converter from reverted entity framework
-			ConverterMappingHints hintsWithByteArrayComparer = null;
 			{ //for not nullable double <-> decimal
 				var paramV = Expression.Parameter(typeof(double), "v");
 				var paramV1 = Expression.Parameter(typeof(decimal), "v");
@@ -109,8 +108,7 @@ namespace EntityFramework.Extensions
 										m.ReturnType == typeof(double) &&
 										m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new Type[] { typeof(decimal) }))
 									))
-						 , paramV1),
-				 hintsWithByteArrayComparer);
+						 , paramV1));
 			}
 
 			{ //for nullable double <-> decimal
@@ -146,8 +144,7 @@ namespace EntityFramework.Extensions
 											))
 								, typeof(double?)) //(double?)((double)v.Value)
 						 , Expression.New(typeof(double?))) //(double?)null
-						, paramV1)
-				 , hintsWithByteArrayComparer);
+						, paramV1));
 			}
 		}
 		#endregion //converters
