@@ -116,7 +116,7 @@ namespace EntityFramework.Extensions
         protected string[] getSelectFields(string sql, Regex rxPARSE_FIELDS)
         {
             List<string> fields = new List<string>();
-            foreach (Match m in rxPARSE_FIELDS.Matches(sql).Cast<Match>())
+            foreach (Match m in rxPARSE_FIELDS.Matches(sql))
                 fields.Add(m.Groups[2].Value);
 
             return fields.ToArray();

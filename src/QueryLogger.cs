@@ -81,7 +81,7 @@ namespace EntityFramework.Extensions
             }
 
             var ps = new Dictionary<string, string>();
-            foreach (Match m in rxPARM.Matches(lines.FirstOrDefault() ?? "").OfType<Match>()) {
+            foreach (Match m in rxPARM.Matches(lines.FirstOrDefault() ?? "")) {
                 if (!ps.ContainsKey(m.Groups[1].Value)) {
                     ps.Add(m.Groups[1].Value, m.Groups[2].Value);
                 }
