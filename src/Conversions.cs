@@ -58,7 +58,7 @@ namespace EntityFramework.Extensions
 												(new ValueConverterDTKindNullable(c.Kind)) :
 												new ValueConverterDTKind(c.Kind);
 								break;
-							case ConvertFromDecimalAttribute c: //reverted decimal in PostgresSQL commutativeAggregate_decimal_accum
+							case ConvertFromDecimalAttribute c: //reverted decimal in PostgreSQL commutativeAggregate_decimal_accum
 								converter = p.PropertyType.IsGenericType ? //is Nullable<T>
 												toDecimalNullable :
 												toDecimal;

@@ -65,8 +65,8 @@ namespace EntityFramework.Extensions
 			var ctx = query.GetDBContext<DbContext>();
 			var adapter = ctx.getAdapter();
 			var q = adapter.GetHierarchyQuery<T, KEY>(query, filter.Parse<T>(), new[] { keyValue }, true);
-			var bv = adapter.WrapValues(intersectKeyValues);
-			var sql = $"{q.Query}{(q.HasWhere ? " and " : "where ")}({q.WrappedKeyFieldName} in ({bv}))";
+			var wrappedKeys = adapter.WrapValues(intersectKeyValues);
+			var sql = $"{q.Query}{(q.HasWhere ? " and " : "where ")}({q.WrappedKeyFieldName} in ({wrappedKeys}))";
 			return ctx.queryToSingleValue<KEY>(sql);
 		}
 
@@ -107,8 +107,8 @@ namespace EntityFramework.Extensions
 			var ctx = query.GetDBContext<DbContext>();
 			var adapter = ctx.getAdapter();
 
-			var condition = adapter.GetPathQuery<T, KEY>(query, keyValue);
-			return ctx.Set<T>().FromSqlRaw(condition).ToArray().Reverse().ToArray();
+			var pathQuery = adapter.GetPathQuery<T, KEY>(query, keyValue);
+			return ctx.Set<T>().FromSqlRaw(pathQuery).ToArray().Reverse().ToArray();
 		}
 
 		/// <summary>
